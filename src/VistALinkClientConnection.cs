@@ -114,7 +114,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
             {
                 notify_vista_about_disconnect();
             }
-            _messager.Disconnect();
+            _messager?.Disconnect();
         }
 
         /// <summary>
@@ -297,7 +297,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
 
                 // The handler is removed only after the disconnect, so a Disconnected event raised
                 // by it is still forwarded to listeners.
-                _messager.Disconnected -= this.client_on_disconnected;
+                _messager?.Disconnected -= this.client_on_disconnected;
             }
         }
         #endregion

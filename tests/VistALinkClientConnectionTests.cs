@@ -27,10 +27,16 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             _server.Start();
         }
 
-        private VistALinkClientConnection Open(int port)
+        private VistALinkClientConnection Create(int port)
         {
             VistALinkClientConnection connection = new VistALinkClientConnection(new ServerConnectionInfo(IPAddress.Loopback, port));
             connection.ConnectionStateChanged += (sender, e) => _states.Add(e.IsAvailable);
+            return connection;
+        }
+
+        private VistALinkClientConnection Open(int port)
+        {
+            VistALinkClientConnection connection = Create(port);
             connection.Connect();
             Assert.True(_states.Take());
             return connection;
@@ -124,8 +130,8 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             Assert.False(connection.IsConnected);
             Assert.False(NextState());
 
-            string failure = "<VistaLink messageType=\"system.response\"><Response type=\"closeSocket\" status=\"failure\"/></VistaLink>";
-            connection = Open(new ScriptedServer(text => text.Contains("closeSocket") ? failure : null, false).Port);
+            string reply = "<VistaLink messageType=\"system.response\"><Response type=\"{0}\" status=\"{1}\" rate=\"60000\"/></VistaLink>";
+            connection = Open(new ScriptedServer(text => text.Contains("closeSocket") ? string.Format(reply, "closeSocket", "failure") : string.Format(reply, "heartbeat", "success"), false).Port);
             VistALinkException e = Assert.Throws<VistALinkException>(() => connection.Close());
             Assert.Equal(typeof(VistALinkException), e.GetType());
         }
@@ -133,8 +139,11 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
         [Fact]
         public void ServerDroppingLink_RaisesUnavailable_AndLaterRequestIsNetworkError()
         {
-            VistALinkClientConnection connection = Open(new ScriptedServer(null, true).Port);
-            Assert.False(NextState());
+            // The drop may be reported before Connect reports the link open.
+            VistALinkClientConnection connection = Create(new ScriptedServer(null, true).Port);
+            connection.Connect();
+            Assert.True(SpinWait.SpinUntil(() => _states.Count == 2, 5000));
+            Assert.Contains(false, _states);
             Assert.False(connection.IsConnected);
             Assert.Throws<VistALinkNetworkErrorException>(() => connection.SendReceiveMessage(Rpc("ECHO")));
         }

@@ -18,12 +18,14 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
     public class VistALinkClientConnectionTests
     {
         private readonly StringWriter _log = new StringWriter();
+        private readonly TextWriter _writer;
         private readonly VistaStubServer _server;
         private readonly BlockingCollection<bool> _states = new BlockingCollection<bool>();
 
         public VistALinkClientConnectionTests()
         {
-            _server = new VistaStubServer(0, 10, TextWriter.Synchronized(_log));
+            _writer = TextWriter.Synchronized(_log);
+            _server = new VistaStubServer(0, 10, _writer);
             _server.Start();
         }
 
@@ -40,6 +42,17 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             connection.Connect();
             Assert.True(_states.Take());
             return connection;
+        }
+
+        /// <summary>
+        /// Gets what the stand-in has printed, under the lock of its synchronized writer.
+        /// </summary>
+        private string Log()
+        {
+            lock (_writer)
+            {
+                return _log.ToString();
+            }
         }
 
         private bool NextState()
@@ -79,7 +92,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
         {
             VistALinkClientConnection connection = Open(_server.Port);
             Assert.Equal("a^b", ((RpcResponseMessage)connection.SendReceiveMessage(Rpc("ECHO", "a", "b"))).RawRpcResult);
-            Assert.True(SpinWait.SpinUntil(() => _log.ToString().Contains("rate=\"10\""), 5000));
+            Assert.True(SpinWait.SpinUntil(() => Log().Contains("rate=\"10\""), 5000));
             connection.Close();
         }
 
@@ -126,7 +139,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
         {
             VistALinkClientConnection connection = Open(_server.Port);
             connection.Close();
-            Assert.Contains("closeSocket", _log.ToString());
+            Assert.Contains("closeSocket", Log());
             Assert.False(connection.IsConnected);
             Assert.False(NextState());
 
@@ -155,7 +168,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             VistALinkClientConnection silent = Open(new ScriptedServer(null, false).Port);
             Assert.False(NextState());
             Assert.False(silent.IsConnected);
-            Assert.True(SpinWait.SpinUntil(() => Regex.Matches(_log.ToString(), "received: .*heartbeat").Count == 2, 10000));
+            Assert.True(SpinWait.SpinUntil(() => Regex.Matches(Log(), "received: .*heartbeat").Count == 2, 10000));
             Assert.True(idle.IsConnected);
             idle.Close();
         }

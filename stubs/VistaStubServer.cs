@@ -128,9 +128,18 @@ namespace VistaStub
             if (rpcName != null)
             {
                 string[] parameters = request.Elements("Params").Elements("Param").OrderBy(p => (int)p.Attribute("position")).Select(p => p.Value).ToArray();
-                return Rpcs.TryGetValue(rpcName, out Func<string[], string> rpc)
-                    ? Message("rpc.response", new XElement("Response", new XAttribute("type", "string"), rpc(parameters)))
-                    : Fault("rpc.fault", "RpcNotFound", $"The RPC {rpcName} is not served.");
+                if (!Rpcs.TryGetValue(rpcName, out Func<string[], string> rpc))
+                {
+                    return Fault("rpc.fault", "RpcNotFound", $"The RPC {rpcName} is not served.");
+                }
+                try
+                {
+                    return Message("rpc.response", new XElement("Response", new XAttribute("type", "string"), rpc(parameters)));
+                }
+                catch (FormatException e)
+                {
+                    return Fault("rpc.fault", "BadParameters", e.Message);
+                }
             }
             close = true;
             return Fault("system.fault", "UnreadableMessage", "The message could not be read.");

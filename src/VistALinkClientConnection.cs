@@ -67,7 +67,9 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
             {
                 _logger.Debug($"Start connect to VistA server: IP={ServerConnectionInfo.IPAddress}, PORT={ServerConnectionInfo.PortNumber}");
                 // This is subscribed before connecting so that a later drop reaches listeners as
-                // IsAvailable false. Dispose removes the handler again.
+                // IsAvailable false. Dispose removes the handler again, and a repeated Connect
+                // removes it before adding it, so each drop is reported once.
+                _messager.Disconnected -= this.client_on_disconnected;
                 _messager.Disconnected += this.client_on_disconnected;
                 _messager.Connect();
             }
@@ -75,13 +77,15 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
             {
                 _logger.Error("Can't connect to VistA server", e);
                 // Socket errors and timeouts reach the caller as VistALinkNetworkErrorException,
-                // with the original exception kept as the inner exception.
+                // any other failure as VistALinkException, with the original exception kept as the
+                // inner exception.
                 if (e is System.Net.Sockets.SocketException
                     || e is TimeoutException)
                 {
                     _logger.Debug("SocketException and TimeoutException are wrapped to VistALinkNetworkErrorException and re-throwed");
                     throw new VistALinkNetworkErrorException(SR.Exceptions.GeneralNetworkError(), e);
                 }
+                throw new VistALinkException(e.Message, e);
             }
 
             _logger.Debug("Successfully connected to VistA server");
@@ -107,14 +111,20 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
         /// <exception cref="VistALinkException">Is thrown in any error case.</exception> 
         void Disconnect(bool notifyServer)
         {
-            // With notifyServer, the close request is sent first. If that throws, the exception
-            // propagates and the local disconnect below is not reached.
+            // With notifyServer, the close request is sent first. If that throws, the link is
+            // still closed locally before the exception propagates.
             _logger.Debug($"Disconnects from VistA server {(notifyServer ? "with" : "without")} prior notification");
-            if (notifyServer)
+            try
             {
-                notify_vista_about_disconnect();
+                if (notifyServer)
+                {
+                    notify_vista_about_disconnect();
+                }
             }
-            _messager?.Disconnect();
+            finally
+            {
+                _messager?.Disconnect();
+            }
         }
 
         /// <summary>

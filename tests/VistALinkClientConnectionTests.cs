@@ -10,6 +10,9 @@ using System.Xml.Linq;
 
 using gov.va.med.vbecs.DAL.VistALink.OpenLibrary;
 using gov.va.med.vbecs.DAL.VistALink.OpenLibrary.Messages;
+using gov.va.med.VBECS.Communication.Channels;
+using gov.va.med.VBECS.Communication.Clients;
+using gov.va.med.VBECS.Communication.Common;
 using VistaStub;
 using Xunit;
 
@@ -29,9 +32,9 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             _server.Start();
         }
 
-        private VistALinkClientConnection Create(int port)
+        private VistALinkClientConnection Create(int port, IClient client = null)
         {
-            VistALinkClientConnection connection = new VistALinkClientConnection(new ServerConnectionInfo(IPAddress.Loopback, port));
+            VistALinkClientConnection connection = new VistALinkClientConnection(new ServerConnectionInfo(IPAddress.Loopback, port), client);
             connection.ConnectionStateChanged += (sender, e) => _states.Add(e.IsAvailable);
             return connection;
         }
@@ -76,7 +79,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
         }
 
         [Fact]
-        public void Connect_NothingListening_ThrowsNetworkErrorWithSocketException()
+        public void Connect_Fails_ThrowsNetworkErrorForSocketException_VistALinkExceptionOtherwise()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -85,6 +88,11 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             VistALinkNetworkErrorException e = Assert.Throws<VistALinkNetworkErrorException>(
                 () => new VistALinkClientConnection(new ServerConnectionInfo(IPAddress.Loopback, port)).Connect());
             Assert.IsType<SocketException>(e.InnerException);
+
+            VistALinkClientConnection failing = Create(port, new FailingClient());
+            VistALinkException other = Assert.Throws<VistALinkException>(() => failing.Connect());
+            Assert.IsType<IOException>(other.InnerException);
+            Assert.Empty(_states);
         }
 
         [Fact]
@@ -147,6 +155,8 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
             connection = Open(new ScriptedServer(text => text.Contains("closeSocket") ? string.Format(reply, "closeSocket", "failure") : string.Format(reply, "heartbeat", "success"), false).Port);
             VistALinkException e = Assert.Throws<VistALinkException>(() => connection.Close());
             Assert.Equal(typeof(VistALinkException), e.GetType());
+            Assert.False(connection.IsConnected);
+            Assert.False(NextState());
         }
 
         [Fact]
@@ -187,6 +197,21 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client.Tests
         private class UnreadableMessage : VistALinkMessage
         {
             public UnreadableMessage() : base(SystemRequestType, new XElement("Junk")) {}
+        }
+
+        /// <summary>
+        /// A client whose Connect fails with an error that is neither a socket error nor a timeout.
+        /// </summary>
+        private class FailingClient : IClient
+        {
+            public event EventHandler Disconnected { add {} remove {} }
+            public event Action<IMessage> MessageReceived { add {} remove {} }
+            public CommunicationStatus CommunicationStatus => CommunicationStatus.Disconnected;
+            public DateTime LastReceivedTime => DateTime.MinValue;
+            public DateTime LastSentTime => DateTime.MinValue;
+            public void Connect() { throw new IOException("The link could not be set up."); }
+            public void Disconnect() {}
+            public void Send(IMessage message) {}
         }
 
         /// <summary>

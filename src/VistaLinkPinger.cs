@@ -55,14 +55,14 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
             this.messager = (ISequentialMessager)messager;
             // The first heartbeat goes out at once and waits up to 30 seconds. Its reply sets
             // pingTimeout from the server's heartbeat rate.
-            this.messager.Send(new VistALinkHeartbeatRequestMessage(), this.on_message_reseived_method, 30000);
+            this.messager.Send(new VistALinkHeartbeatRequestMessage(), this.on_message_received_method, 30000);
         }
 
         /// <summary>
-        /// The on_message_reseived_method
+        /// The on_message_received_method
         /// </summary>
         /// <param name="message">The message<see cref="IMessage"/></param>
-        private void on_message_reseived_method(IMessage message)
+        private void on_message_received_method(IMessage message)
         {
             if(message is ErrorMessage)
             {
@@ -128,7 +128,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
                 }
 
                 this.logger.Debug("Send ping message");
-                this.messager.Send(new VistALinkHeartbeatRequestMessage(), this.on_message_reseived_method, 30000);
+                this.messager.Send(new VistALinkHeartbeatRequestMessage(), this.on_message_received_method, 30000);
             }
             catch (Exception exception)
             {

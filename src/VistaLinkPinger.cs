@@ -18,7 +18,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
     class VistaLinkPinger : IPinger
     {
         /// <summary>
-        /// The LogDebugTrace
+        /// The logger
         /// </summary>
         private readonly ILogger logger = LogManager.Instance().LoggerLocator.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
@@ -82,7 +82,7 @@ namespace gov.va.med.vbecs.DAL.VistALink.Client
         /// </summary>
         public void Stop()
         {
-            this.pingTimer.Change(-1, -1); // Stop the ping timer.
+            this.pingTimer.Change(Timeout.Infinite, Timeout.Infinite); // Stop the ping timer.
         }
 
         /// <summary>
